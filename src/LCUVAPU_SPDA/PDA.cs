@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Channels;
+using NetMQ;
 using PelteTor.Common;
 using PelteTor.DataDef;
 using PelteTor.Logger;
@@ -87,7 +88,7 @@ namespace PelteTor.Modules
                     ErrorHandler.GetInstance().UpdateError(1003, 1, true);
                     monitor.Connected += Monitor_Connected;
                     monitor.Disconnected += Monitor_Disconnected;
-                    monitor.StartAsync();
+                    monitor.AttachToPoller(m_poller);
                     client.Options.Linger = TimeSpan.FromSeconds(5); //设置超时
                     client.Connect($"tcp://{pDACfg.IP}:{pDACfg.Port}");
                     m_poller.Add(client);
