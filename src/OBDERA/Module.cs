@@ -205,7 +205,12 @@ namespace PelteTor.Modules
             {
                 while(pDA.CommandQueue.TryDequeue(out PDADataFrame dataFrame))
                 {
-
+                    signalSources.ForEach(s =>
+                    {
+                        double value = dataFrame.Data_2D[s.SignalProcessorCfg.ChannelID];
+                        s.AddValue(value);
+                        StateValue[$"UV吸光度{s.SignalProcessorCfg.ChannelID + 1}"] = value;
+                    });
                 }
                 await Task.Delay(1);
             }
@@ -364,6 +369,9 @@ namespace PelteTor.Modules
                         waveLength3 = Convert.ToInt32(paramValue.Value);
                     }
                 }
+                StateValue["UV波长1"] = waveLength1;
+                StateValue["UV波长2"] = waveLength2;
+                StateValue["UV波长3"] = waveLength3;
               
                 var bLine = value.Params.FirstOrDefault(x => x.Name == "自动基线归零");
                 if (bLine != null)

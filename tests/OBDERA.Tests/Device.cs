@@ -84,11 +84,11 @@ namespace PelteTor.Modules.Tests
             }
         }
 
-        public List<double> Window(string signalName)
+        public bool HasWindow(string signalName, params double[] values)
         {
             lock (Windows)
             {
-                return Windows.TryGetValue(signalName, out var window) ? window : null;
+                return Windows.TryGetValue(signalName, out var window) && window.SequenceEqual(values);
             }
         }
 

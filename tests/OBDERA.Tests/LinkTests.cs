@@ -28,9 +28,54 @@ namespace PelteTor.Modules.Tests
             Device.WaitFor(() => device.Module.GetState() == ModuleState.NORMAL && Errors() == "1005/2", "connected errors");
             device.Client.Close();
             Device.WaitFor(() => device.Module.GetState() == ModuleState.ERROR && Errors() == "1005/3", "disconnected errors");
+            Assert.Equal(DataState.BAD, device.Module.GetData("UV波长1").State);
             device.Accept();
             Device.WaitFor(() => device.Module.GetState() == ModuleState.NORMAL && Errors() == "1005/2", "reconnected errors");
             Assert.Equal(2u, Assert.Single(device.Module.GetErrorCfgs()).ErrorId);
+        }
+
+        [Fact]
+        public void FramesReachTheirChannelsSignalsAndStateValues()
+        {
+            device.Send("1,3,2,{1,2,3},{100,200}");
+            device.Send("oops");
+            device.Send("2,3,2,{1,2,3},{101,201}");
+            Device.WaitFor(() => device.HasWindow("S0", 100, 101) && device.HasWindow("S1", 200, 201), "the signal windows");
+            var data = device.Module.GetData("UV吸光度1");
+            Assert.Equal(("UV吸光度1", 101d, "mAu", DataState.NORMAL), (data.Name, data.Value, data.Unit, data.State));
+            Assert.Equal(201, device.Module.GetData("UV吸光度2").Value);
+            Assert.Null(device.Module.GetData("unknown"));
+        }
+
+        [Fact]
+        public void MethodSetsTheWavelengthsAndTheBaseline()
+        {
+            device.Send("3,3,2,{1,2,3},{300,400}");
+            device.Send("4,3,2,{1,2,3},{310,410}");
+            Device.WaitFor(() => device.HasWindow("S0", 300, 310) && device.HasWindow("S1", 400, 410), "the raw windows");
+            double before = device.Module.GetData("UV波长1").Value;
+            device.Module.SetMtdValue(Mtd("PDA方法3D", ("波长1", 300), ("自动基线归零", true)));
+            Assert.Equal(before, device.Module.GetData("UV波长1").Value);
+
+            device.Module.SetMtdValue(Mtd("PDA方法3D", ("采集波长1", true), ("波长1", 254), ("自动基线归零", true)));
+            var data = device.Module.GetData("UV波长1");
+            Assert.Equal((254d, "nm"), (data.Value, data.Unit));
+            device.Send("5,3,2,{1,2,3},{315,420}");
+            device.Send("6,3,2,{1,2,3},{320,430}");
+            Device.WaitFor(() => device.HasWindow("S0", 5, 10) && device.HasWindow("S1", 10, 20), "the windows relative to the baseline");
+
+            device.Module.SetMtdValue(Mtd("PDA方法2D", ("采集波长2", true), ("波长2", 280), ("自动基线归零", false)));
+            Assert.Equal(254, device.Module.GetData("UV波长1").Value);
+            device.Module.SetMtdValue(Mtd("记录数据", ("开关状态", true)));
+            Assert.Equal((0d, 280d), (device.Module.GetData("UV波长1").Value, device.Module.GetData("UV波长2").Value));
+            device.Send("7,3,2,{1,2,3},{330,440}");
+            device.Send("8,3,2,{1,2,3},{331,441}");
+            Device.WaitFor(() => device.HasWindow("S0", 330, 331) && device.HasWindow("S1", 440, 441), "the raw windows again");
+        }
+
+        private static MtdValue Mtd(string name, params (string Name, object Value)[] values)
+        {
+            return new MtdValue { Name = name, Params = values.Select(x => new MtdValue.ParamValue { Name = x.Name, Value = x.Value }).ToList() };
         }
 
         private static string Errors()
