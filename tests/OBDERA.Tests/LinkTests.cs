@@ -73,6 +73,22 @@ namespace PelteTor.Modules.Tests
             Device.WaitFor(() => device.HasWindow("S0", 330, 331) && device.HasWindow("S1", 440, 441), "the raw windows again");
         }
 
+        [Fact]
+        public void DeviceCommandsReachTheDevice()
+        {
+            var items = device.Module.PluginBind.PluginMtdItems;
+            Assert.True(device.Module.PDA2DMETHODSEND(items[0], Mtd("PDA方法2D", ("采样速率", 20), ("波长1", 254), ("分离度1", 4), ("数据模式1", 0))));
+            Assert.True(device.Module.PDA3DMETHODSEND(items[1], Mtd("PDA方法3D", ("灯控制", 1), ("曝光时间", 10))));
+            device.Module.PDALAMPCTRL(true);
+            device.Module.PDALAMPCTRL(false);
+            device.Module.PDABASELINEZERO();
+            device.Expect("AT+PDA2DMETHODSEND=20,{254,4,0}\r\n");
+            device.Expect("AT+PDA3DMETHODSEND=1,10\r\n");
+            device.Expect("AT+PDALAMPCTRL=on\r\n");
+            device.Expect("AT+PDALAMPCTRL=off\r\n");
+            device.Expect("AT+PDABASELINEZERO\r\n");
+        }
+
         private static MtdValue Mtd(string name, params (string Name, object Value)[] values)
         {
             return new MtdValue { Name = name, Params = values.Select(x => new MtdValue.ParamValue { Name = x.Name, Value = x.Value }).ToList() };
