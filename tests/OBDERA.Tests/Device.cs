@@ -15,21 +15,21 @@ namespace PelteTor.Modules.Tests
     /// </summary>
     public class Device : IDisposable
     {
-        public TcpListener Listener { get; } = new TcpListener(IPAddress.Loopback, 0);
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         public OBDERA Module { get; } = new OBDERA();
         public TcpClient Client { get; private set; }
-        public Dictionary<string, List<double>> Windows { get; } = new Dictionary<string, List<double>>();
+        private readonly Dictionary<string, List<double>> windows = new Dictionary<string, List<double>>();
 
         public Device()
         {
-            Listener.Start();
-            string path = WriteConfig(((IPEndPoint)Listener.LocalEndpoint).Port);
+            listener.Start();
+            string path = WriteConfig(((IPEndPoint)listener.LocalEndpoint).Port);
             Assert.True(Module.Init(path, path));
             Module.Signals.ForEach(s => s.SignalReceived += x =>
             {
-                lock (Windows)
+                lock (windows)
                 {
-                    Windows[x.SignalName] = x.Datas.ToList();
+                    windows[x.SignalName] = x.Datas.ToList();
                 }
             });
             Module.Run();
@@ -49,7 +49,7 @@ namespace PelteTor.Modules.Tests
 
         public void Accept()
         {
-            var accept = Listener.AcceptTcpClientAsync();
+            var accept = listener.AcceptTcpClientAsync();
             Assert.True(accept.Wait(10000), "the module did not connect");
             Client = accept.Result;
             Client.ReceiveTimeout = 10000;
@@ -85,9 +85,9 @@ namespace PelteTor.Modules.Tests
 
         public bool HasWindow(string signalName, params double[] values)
         {
-            lock (Windows)
+            lock (windows)
             {
-                return Windows.TryGetValue(signalName, out var window) && window.SequenceEqual(values);
+                return windows.TryGetValue(signalName, out var window) && window.SequenceEqual(values);
             }
         }
 
@@ -104,7 +104,7 @@ namespace PelteTor.Modules.Tests
         public void Dispose()
         {
             Client?.Dispose();
-            Listener.Stop();
+            listener.Stop();
         }
     }
 
