@@ -311,13 +311,14 @@ namespace PelteTor.Modules
                 {
                     if(Convert.ToBoolean(value.Params.FirstOrDefault(x=>x.Name=="开关状态").Value))
                     {
-                        SetPluginMtdItems(mtdValue);
+                        return SetPluginMtdItems(mtdValue);
                     }
                 }
                 else
                 {
-                    SetPluginMtdItems(value);
+                    return SetPluginMtdItems(value);
                 }
+                return true;
                
              
             }

@@ -54,19 +54,19 @@ namespace PelteTor.Modules.Tests
             device.Send("4,3,2,{1,2,3},{310,410}");
             Device.WaitFor(() => device.HasWindow("S0", 300, 310) && device.HasWindow("S1", 400, 410), "the raw windows");
             double before = device.Module.GetData("UV波长1").Value;
-            device.Module.SetMtdValue(Mtd("PDA方法3D", ("波长1", 300), ("自动基线归零", true)));
+            Assert.False(device.Module.SetMtdValue(Mtd("PDA方法3D", ("波长1", 300), ("自动基线归零", true))));
             Assert.Equal(before, device.Module.GetData("UV波长1").Value);
 
-            device.Module.SetMtdValue(Mtd("PDA方法3D", ("采集波长1", true), ("波长1", 254), ("自动基线归零", true)));
+            Assert.True(device.Module.SetMtdValue(Mtd("PDA方法3D", ("采集波长1", true), ("波长1", 254), ("自动基线归零", true))));
             var data = device.Module.GetData("UV波长1");
             Assert.Equal((254d, "nm"), (data.Value, data.Unit));
             device.Send("5,3,2,{1,2,3},{315,420}");
             device.Send("6,3,2,{1,2,3},{320,430}");
             Device.WaitFor(() => device.HasWindow("S0", 5, 10) && device.HasWindow("S1", 10, 20), "the windows relative to the baseline");
 
-            device.Module.SetMtdValue(Mtd("PDA方法2D", ("采集波长2", true), ("波长2", 280), ("自动基线归零", false)));
+            Assert.True(device.Module.SetMtdValue(Mtd("PDA方法2D", ("采集波长2", true), ("波长2", 280), ("自动基线归零", false))));
             Assert.Equal(254, device.Module.GetData("UV波长1").Value);
-            device.Module.SetMtdValue(Mtd("记录数据", ("开关状态", true)));
+            Assert.True(device.Module.SetMtdValue(Mtd("记录数据", ("开关状态", true))));
             Assert.Equal((0d, 280d), (device.Module.GetData("UV波长1").Value, device.Module.GetData("UV波长2").Value));
             device.Send("7,3,2,{1,2,3},{330,440}");
             device.Send("8,3,2,{1,2,3},{331,441}");
