@@ -205,7 +205,7 @@ namespace PelteTor.Modules
             {
                 while(pDA.CommandQueue.TryDequeue(out PDADataFrame dataFrame))
                 {
-                    signalSources.ForEach(s =>
+                    signalSources.FindAll(s => s.SignalProcessorCfg.ChannelID < dataFrame.Data_2D.Count).ForEach(s =>
                     {
                         double value = dataFrame.Data_2D[s.SignalProcessorCfg.ChannelID];
                         s.AddValue(value);

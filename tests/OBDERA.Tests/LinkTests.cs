@@ -39,10 +39,12 @@ namespace PelteTor.Modules.Tests
         {
             device.Send("1,3,2,{1,2,3},{100,200}");
             device.Send("oops");
-            device.Send("2,3,2,{1,2,3},{101,201}");
-            Device.WaitFor(() => device.HasWindow("S0", 100, 101) && device.HasWindow("S1", 200, 201), "the signal windows");
+            device.Send("2,3,1,{1,2,3},{150}");
+            device.Send("3,3,2,{1,2,3},{101,201}");
+            device.Send("4,3,1,{1,2,3},{151}");
+            Device.WaitFor(() => device.HasWindow("S0", 101, 151) && device.HasWindow("S1", 200, 201), "the signal windows");
             var data = device.Module.GetData("UV吸光度1");
-            Assert.Equal(("UV吸光度1", 101d, "mAu", DataState.NORMAL), (data.Name, data.Value, data.Unit, data.State));
+            Assert.Equal(("UV吸光度1", 151d, "mAu", DataState.NORMAL), (data.Name, data.Value, data.Unit, data.State));
             Assert.Equal(201, device.Module.GetData("UV吸光度2").Value);
             Assert.Null(device.Module.GetData("unknown"));
         }
