@@ -377,8 +377,7 @@ namespace PelteTor.Modules
                 var bLine = value.Params.FirstOrDefault(x => x.Name == "自动基线归零");
                 if (bLine != null)
                 {
-                    var bline = AConvert.ToBoolean(bLine.Value);
-                    SetSignalSourceBaseLine(bline);
+                    SetSignalSourceBaseLine(Convert.ToBoolean(bLine.Value));
                 }
                 return true;
 

@@ -1,4 +1,4 @@
-// Stands in for the PelteTor framework's common helpers: XML configs, conversion and the error registry.
+// Stands in for the PelteTor framework's common helpers: XML configs and the error registry.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -48,11 +48,6 @@ namespace PelteTor.Common
         /// The program's folder
         /// </summary>
         public static string GetRootPath() => AppContext.BaseDirectory.TrimEnd('/', '\\');
-    }
-
-    public static class AConvert
-    {
-        public static bool ToBoolean(object value) => Convert.ToBoolean(value);
     }
 
     public class ErrorStatus
