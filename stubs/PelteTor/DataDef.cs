@@ -82,10 +82,6 @@ namespace PelteTor.DataDef
         }
     }
 
-    public class ParamDef : MtdItem.ParamDef
-    {
-    }
-
     public class MtdValue
     {
         public string Name { get; set; }

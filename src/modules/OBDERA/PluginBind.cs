@@ -28,7 +28,7 @@ namespace PelteTor.Modules.OBDERAModule
                 }
             }
         }
-        public class PluginParamDef : ParamDef
+        public class PluginParamDef : MtdItem.ParamDef
         {
             public PluginParamDef()
             {
@@ -66,7 +66,7 @@ namespace PelteTor.Modules.OBDERAModule
         public List<MtdItem> GetMtdItems()
         {
             return PluginMtdItems.Select(
-                          x => { ((MtdItem)x).Params = x.Params.Where(e => e.Visible).Cast<PelteTor.DataDef.MtdItem.ParamDef>().ToList(); return x as MtdItem; }
+                          x => { ((MtdItem)x).Params = x.Params.Where(e => e.Visible).Cast<MtdItem.ParamDef>().ToList(); return x as MtdItem; }
                       ).ToList();
         }
         private string GetCtrlName(PluginParamDef pluginParamDef)
