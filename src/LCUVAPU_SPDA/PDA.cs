@@ -85,7 +85,7 @@ namespace PelteTor.Modules
                 using (var m_poller = netMQPoller)   // 主消息监听器 ， 用于监听发送的消息
                 {
                     var monitor = new NetMQ.Monitoring.NetMQMonitor(client, "inproc://monitor.socket", NetMQ.SocketEvents.Connected | NetMQ.SocketEvents.Disconnected);
-                    ErrorHandler.GetInstance().UpdateError(1005, 1, true);
+                    ErrorHandler.GetInstance().UpdateError(pDACfg.ModuleId, 1, true);
                     monitor.Connected += Monitor_Connected;
                     monitor.Disconnected += Monitor_Disconnected;
                     monitor.AttachToPoller(m_poller);
@@ -108,13 +108,13 @@ namespace PelteTor.Modules
         {
             netMQTimer.Enable = false;
             IsConnected = false;
-            if (!ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == 1005 && x.Cfg.ErrorId == 3))
+            if (!ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == pDACfg.ModuleId && x.Cfg.ErrorId == 3))
             {
-                ErrorHandler.GetInstance().UpdateError(1005, 3, true);
+                ErrorHandler.GetInstance().UpdateError(pDACfg.ModuleId, 3, true);
             }
-            if (ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == 1005 && x.Cfg.ErrorId == 2))
+            if (ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == pDACfg.ModuleId && x.Cfg.ErrorId == 2))
             {
-                ErrorHandler.GetInstance().UpdateError(1005, 2, false);
+                ErrorHandler.GetInstance().UpdateError(pDACfg.ModuleId, 2, false);
             }
             Log.Info("PDA Socket disconnected.");
         }
@@ -123,17 +123,17 @@ namespace PelteTor.Modules
         {
             netMQTimer.Enable = true;
             IsConnected = true;
-            if (ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == 1005 && x.Cfg.ErrorId == 1))
+            if (ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == pDACfg.ModuleId && x.Cfg.ErrorId == 1))
             {
-                ErrorHandler.GetInstance().UpdateError(1005, 1, false);
+                ErrorHandler.GetInstance().UpdateError(pDACfg.ModuleId, 1, false);
             }
-            if (ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == 1005 && x.Cfg.ErrorId == 3))
+            if (ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == pDACfg.ModuleId && x.Cfg.ErrorId == 3))
             {
-                ErrorHandler.GetInstance().UpdateError(1005, 3, false);
+                ErrorHandler.GetInstance().UpdateError(pDACfg.ModuleId, 3, false);
             }
-            if (!ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == 1005 && x.Cfg.ErrorId == 2))
+            if (!ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == pDACfg.ModuleId && x.Cfg.ErrorId == 2))
             {
-                ErrorHandler.GetInstance().UpdateError(1005, 2, true);
+                ErrorHandler.GetInstance().UpdateError(pDACfg.ModuleId, 2, true);
             }
             Log.Info("PDA Socket connected.");
         }
