@@ -80,10 +80,9 @@ namespace PelteTor.Modules
             netMQTimer.Elapsed += NetMQTimer_Elapsed;
             using (var client = new NetMQ.Sockets.StreamSocket())
             {
-                NetMQ.NetMQPoller netMQPoller = new NetMQ.NetMQPoller();
-                netMQPoller.Add(netMQTimer);
-                using (var m_poller = netMQPoller)   // 主消息监听器 ， 用于监听发送的消息
+                using (var m_poller = new NetMQ.NetMQPoller())   // 主消息监听器 ， 用于监听发送的消息
                 {
+                    m_poller.Add(netMQTimer);
                     var monitor = new NetMQ.Monitoring.NetMQMonitor(client, "inproc://monitor.socket", NetMQ.SocketEvents.Connected | NetMQ.SocketEvents.Disconnected);
                     ErrorHandler.GetInstance().UpdateError(pDACfg.ModuleId, 1, true);
                     monitor.Connected += Monitor_Connected;
@@ -236,7 +235,7 @@ namespace PelteTor.Modules
                 {
                     if (CommandQueue.Count > 10000)
                     {
-                        CommandQueue.TryDequeue(out PDADataFrame temp);
+                        CommandQueue.TryDequeue(out _);
                     }
                     CommandQueue.Enqueue(pDADataFrame);
                     return true;

@@ -108,7 +108,7 @@ namespace PelteTor.Modules
             {
                 value = -((~(value - 1)) & 0xFFFFFF);
             }
-            return ((double)value / Math.Pow(10, 6)) * 1000;
+            return (value / Math.Pow(10, 6)) * 1000;
         }
 
 
@@ -123,8 +123,8 @@ namespace PelteTor.Modules
             try
             {
 
-                state["UV灯状态"] = (Convert.ToInt32(value.Substring(0, 2), 2));
-                state["UV当前波长"] = (Convert.ToInt32(value.Substring(2, 4)));
+                state["UV灯状态"] = Convert.ToInt32(value.Substring(0, 2), 2);
+                state["UV当前波长"] = Convert.ToInt32(value.Substring(2, 4));
                 //UV变量赋值
                 return true;
             }
@@ -152,13 +152,13 @@ namespace PelteTor.Modules
                     int blength = Convert.ToInt32(value.Substring(0, 3));
                     if (blength > 0)
                     {
-                        state["UV波长2"] = (blength);
+                        state["UV波长2"] = blength;
                         arr.Add("UV波长2");
                     }
                     int rlength = Convert.ToInt32(value.Substring(3, 3));
                     if (rlength > 0)
                     {
-                        state["UV波长1"] = (rlength);
+                        state["UV波长1"] = rlength;
                         arr.Add("UV波长1");
                     }
                 }
@@ -167,7 +167,7 @@ namespace PelteTor.Modules
                     int blength = Convert.ToInt32(value.Substring(3, 3));
                     if (blength > 0)
                     {
-                        state["UV波长3"] = (blength);
+                        state["UV波长3"] = blength;
                         arr.Add("UV波长3");
                     }
                 }

@@ -64,7 +64,7 @@ namespace PelteTor.Modules
 
             if (concurrentQueue.Count > 1000)
             {
-                concurrentQueue.TryDequeue(out double temp);
+                concurrentQueue.TryDequeue(out _);
             }
             concurrentQueue.Enqueue(value - baseline);
         }
