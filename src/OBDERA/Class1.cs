@@ -6,9 +6,9 @@ namespace PelteTor.Modules
     {
         public static void Main(string[] args)
         {
-            OBDERA pump = new OBDERA();
-            pump.Init("text.xml", "text.xml");
-            pump.Run(); 
+            OBDERA module = new OBDERA();
+            module.Init("text.xml", "text.xml");
+            module.Run(); 
             while (true)
             {
               
